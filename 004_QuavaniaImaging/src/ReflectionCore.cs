@@ -73,6 +73,7 @@ public sealed class Raster
  public int Width{get;}public int Height{get;}public ushort[] Pixels{get;}
  public static Raster Empty(int w,int h)=>new(w,h,new ushort[checked(w*h*3)]);public static ushort Quantum(double v)=>(ushort)Math.Clamp(Math.Round(v),0,65535);
  public double Sample(double x,double y,int c){x=Math.Clamp(x,0,Width-1);y=Math.Clamp(y,0,Height-1);int x0=(int)x,y0=(int)y,x1=Math.Min(x0+1,Width-1),y1=Math.Min(y0+1,Height-1);double fx=x-x0,fy=y-y0;return((Pixels[(y0*Width+x0)*3+c]*(1-fx)+Pixels[(y0*Width+x1)*3+c]*fx)*(1-fy)+(Pixels[(y1*Width+x0)*3+c]*(1-fx)+Pixels[(y1*Width+x1)*3+c]*fx)*fy);} 
+ public static Raster FromRgb24(int w,int h,byte[] bytes)=>new(w,h,Array.ConvertAll(bytes,v=>(ushort)(v*257)));
  public byte[] ToRgb24Bytes(){var b=new byte[Pixels.Length];for(int i=0;i<b.Length;i++)b[i]=(byte)((Pixels[i]+128)/257);return b;}
  public Raster Resize(int w,int h){var r=Empty(w,h);Parallel.For(0,h,y=>{for(int x=0;x<w;x++)for(int c=0;c<3;c++)r.Pixels[(y*w+x)*3+c]=Quantum(Sample((x+.5)*Width/w-.5,(y+.5)*Height/h-.5,c));});return r;}
  public Raster Thumbnail(int max=1200){double s=Math.Min(1,max/(double)Math.Max(Width,Height));return s==1?this:Resize(Math.Max(1,(int)Math.Round(Width*s)),Math.Max(1,(int)Math.Round(Height*s)));}
