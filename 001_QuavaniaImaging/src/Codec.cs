@@ -37,7 +37,10 @@ public static class ImageFiles
         int orientation = 1;
         try { if (metadata?.Format == "tiff" && metadata.ContainsQuery(
                "/ifd/{ushort=274}")) orientation = Convert.ToInt32(
-               metadata.GetQuery("/ifd/{ushort=274}")); }
+               metadata.GetQuery("/ifd/{ushort=274}"));
+               else if (metadata?.Format == "jpg" && metadata.ContainsQuery(
+               "/app1/ifd/{ushort=274}")) orientation = Convert.ToInt32(
+               metadata.GetQuery("/app1/ifd/{ushort=274}")); }
         catch (NotSupportedException) { }
         Transform? transform = orientation switch
         {

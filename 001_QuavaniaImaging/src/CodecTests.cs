@@ -2,8 +2,8 @@
  * Runs the image operations end to end on a synthetic 43 × 29 RGB48 raster inside a uniquely named
  * temporary folder. It covers the preview bitmap, 16- and 8-bit TIFF round trips with metadata,
  * profile and resolution, refusal to overwrite, and rejection of wrong sizes by verification. It
- * then renders a preview PNG and decodes TIFFs tagged with each non-identity orientation. The
- * folder is deleted whether or not a check fails.
+ * then renders a preview PNG and decodes TIFFs tagged with each non-identity orientation and a JPEG
+ * tagged with orientation 6. The folder is deleted whether or not a check fails.
  */
 using System.Collections.ObjectModel;
 
@@ -83,6 +83,14 @@ public static class CodecTests
                 // orientations 2 to 4 keep its size.
                 Check(decoded.Width == (rotated ? expected.Height : expected.Width) && decoded.Height == (rotated ? expected.Width : expected.Height), "EXIF orientation " + orientation + " normalized");
             }
+            var jpegMetadata = new Imaging.BitmapMetadata("jpg");
+            jpegMetadata.SetQuery("/app1/ifd/{ushort=274}", (ushort)6);
+            var jpegEncoder = new Imaging.JpegBitmapEncoder();
+            jpegEncoder.Frames.Add(Imaging.BitmapFrame.Create(ImageFiles.Bitmap(expected), null, jpegMetadata, null));
+            var jpeg = Path.Combine(folder, "orientation-6.jpg");
+            using (var output = File.Create(jpeg)) jpegEncoder.Save(output);
+            var upright = ImageFiles.Read(jpeg).Raster;
+            Check(upright.Width == expected.Height && upright.Height == expected.Width, "JPEG EXIF orientation 6 normalized");
             Console.WriteLine(passed + " Windows codec checks passed.");
         }
         finally { Directory.Delete(folder, recursive: true); }

@@ -59,10 +59,12 @@ public static class ImageFiles
         var orientation = 1;
         try
         {
-            // Only TIFF-format metadata is consulted; a NotSupportedException from the query
-            // leaves the value at 1, which maps to no transform.
+            // TIFF and JPEG (EXIF in APP1) metadata are consulted; a NotSupportedException from
+            // the query leaves the value at 1, which maps to no transform.
             if (meta is { Format: "tiff" } && meta.ContainsQuery("/ifd/{ushort=274}"))
                 orientation = Convert.ToInt32(meta.GetQuery("/ifd/{ushort=274}"));
+            else if (meta is { Format: "jpg" } && meta.ContainsQuery("/app1/ifd/{ushort=274}"))
+                orientation = Convert.ToInt32(meta.GetQuery("/app1/ifd/{ushort=274}"));
         }
         catch (NotSupportedException) { }
         // The matrices for 5 and 7 swap x and y, so like rotations 6 and 8 they turn a 43 × 29
