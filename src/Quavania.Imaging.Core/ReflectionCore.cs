@@ -89,7 +89,7 @@ public static class Reflection
   s.Validate();
   Raster r=Raster.Empty(input.Width,input.Height);
   if(s.Water&&s.Horizontal&&s.Segments==2&&texture==null)throw new ArgumentException("Water texture is missing");
-  double wedge=Math.PI*2/s.Segments,target=-Math.PI/2+(s.Slice+.5)*wedge;
+  double wedge=Math.PI*2/s.Segments,source=-Math.PI/2+(s.Slice+.5)*wedge;
   var scales=new double[s.Segments];Array.Fill(scales,1);
   if(s.Segments>2)for(int p=0;p<s.Segments;p++)
   {
@@ -98,15 +98,15 @@ public static class Reflection
    {
     double x=(xx/64.0-.5)*input.Width,y=(yy/64.0-.5)*input.Height,angle=(Math.Atan2(y,x)+Math.PI/2+2*Math.PI)%(2*Math.PI);
     if((int)(angle/wedge)!=p||x==0&&y==0)continue;
-    var m=Map(x,y,a,target,(p-s.Slice)%2!=0);
+    var m=Map(x,y,a,source,(p-s.Slice)%2!=0);
     scales[p]=Math.Max(scales[p],Math.Max(Math.Abs(m.Item1)/(input.Width/2.0),Math.Abs(m.Item2)/(input.Height/2.0)));
    }
    scales[p]*=1.01;
   }
   Parallel.For(0,input.Height,y=>{for(int x=0;x<input.Width;x++){
-   double sx=x,sy=y,gain=1,mix=0,blur=0,my=0,rx=x,ry=y;
+   double sx=x,sy=y,gain=1,mix=0,blur=0,spread=0,rx=x,ry=y;
    if(s.Segments>2)
-   {int p=Math.Min(s.Segments-1,(int)((Math.Atan2(y+.5-input.Height/2.0,x+.5-input.Width/2.0)+Math.PI/2+2*Math.PI)%(2*Math.PI)/wedge));var m=Map(x+.5-input.Width/2.0,y+.5-input.Height/2.0,-Math.PI/2+(p+.5)*wedge,target,(p-s.Slice)%2!=0);sx=m.Item1/scales[p]+input.Width/2.0-.5;sy=m.Item2/scales[p]+input.Height/2.0-.5;}
+   {int p=Math.Min(s.Segments-1,(int)((Math.Atan2(y+.5-input.Height/2.0,x+.5-input.Width/2.0)+Math.PI/2+2*Math.PI)%(2*Math.PI)/wedge));var m=Map(x+.5-input.Width/2.0,y+.5-input.Height/2.0,-Math.PI/2+(p+.5)*wedge,source,(p-s.Slice)%2!=0);sx=m.Item1/scales[p]+input.Width/2.0-.5;sy=m.Item2/scales[p]+input.Height/2.0-.5;}
    else
    {
     bool mirror=s.Horizontal?(s.FarHalf?y<input.Height/2.0:y>=input.Height/2.0):(s.FarHalf?x<input.Width/2.0:x>=input.Width/2.0);
@@ -118,10 +118,10 @@ public static class Reflection
      double light=Light(img,u,v),sxLight=(Light(img,u+m,v)-Light(img,u-m,v)),syLight=(Light(img,u,v+m)-Light(img,u,v-m));double scale=input.Width*.06;
      sx+=0-input.Width*.025*depth*mix;sx+=sxLight*scale*blur*.45;sy+=(s.FarHalf?1:-1)*((syLight*.8)+(light-.35)*.5)*scale*blur;
      sy=s.FarHalf?Math.Clamp(sy,input.Height/2.0,input.Height-1):Math.Clamp(sy,0,Math.Max(0,input.Height/2.0-1));
-     gain=1+blur*((light-.35)*.78-.072);my=blur*Math.Max(.5,input.Width*.001);
+     gain=1+blur*((light-.35)*.78-.072);spread=blur*Math.Max(.5,input.Width*.001);
     }
    }
-   for(int c=0;c<3;c++){double v=input.Sample(sx,sy,c);if(mix>0){v=(input.Sample(sx-my,sy,c)+2*v+input.Sample(sx+my,sy,c))/4;v=(input.Sample(rx,ry,c)*(1-mix)+v*mix)*gain;}r.Pixels[(y*input.Width+x)*3+c]=Raster.Quantum(v);}
+   for(int c=0;c<3;c++){double v=input.Sample(sx,sy,c);if(mix>0){v=(input.Sample(sx-spread,sy,c)+2*v+input.Sample(sx+spread,sy,c))/4;v=(input.Sample(rx,ry,c)*(1-mix)+v*mix)*gain;}r.Pixels[(y*input.Width+x)*3+c]=Raster.Quantum(v);}
   }});return r;
  }
  static (double,double) Map(double x,double y,double target,double source,bool mirror){double px=x*Math.Cos(target)+y*Math.Sin(target),py=-x*Math.Sin(target)+y*Math.Cos(target);if(mirror)py=-py;return(px*Math.Cos(source)-py*Math.Sin(source),px*Math.Sin(source)+py*Math.Cos(source));}

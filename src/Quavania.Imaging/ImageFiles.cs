@@ -126,13 +126,13 @@ public static class ImageFiles
 
         // The display path drops to 8-bit RGB, then converts from the first embedded profile to a
         // Bgra32 context, or only reformats to Bgra32 when there is no profile.
-        var bgra = Imaging.BitmapSource.Create(image.Width, image.Height, dpiX, dpiY,
+        var staging = Imaging.BitmapSource.Create(image.Width, image.Height, dpiX, dpiY,
             Media.PixelFormats.Rgb24, null, image.ToRgb24Bytes(), image.Width * 3);
-        bgra.Freeze();
+        staging.Freeze();
         Imaging.BitmapSource converted;
         if (source?.Profiles is { Count: > 0 })
-            converted = new Imaging.ColorConvertedBitmap(bgra, source.Profiles[0], new Media.ColorContext(Media.PixelFormats.Bgra32), Media.PixelFormats.Bgra32);
-        else converted = new Imaging.FormatConvertedBitmap(bgra, Media.PixelFormats.Bgra32, null, 0);
+            converted = new Imaging.ColorConvertedBitmap(staging, source.Profiles[0], new Media.ColorContext(Media.PixelFormats.Bgra32), Media.PixelFormats.Bgra32);
+        else converted = new Imaging.FormatConvertedBitmap(staging, Media.PixelFormats.Bgra32, null, 0);
         converted.Freeze();
         return converted;
     }
