@@ -64,7 +64,7 @@ internal sealed class Editor:Window
   KeyDown+=(_,e)=>{if(e.Key==Key.Escape&&!busy)Close();};
   Change();
  }
- private static ComboBox Choice(params string[] choices){ComboBox c=new(){ItemsSource=choices,SelectedIndex=0,MinWidth=95};return c;}
+ private static ComboBox Choice(params string[] choices)=>new(){ItemsSource=choices,SelectedIndex=0,MinWidth=95};
  /// <summary>
  /// The slice index can be -1 while its item list is being replaced, so it is floored at 0 here.
  /// </summary>

@@ -115,8 +115,8 @@ public static class Reflection
     if(mirror&&s.Horizontal&&s.Water){
      var img=texture!;double depth=Math.Clamp(Math.Abs(y+.5-input.Height/2.0)/(input.Height/2.0),0,1);mix=Smooth(depth/.14);blur=mix*(.3+depth*.7);
      double u=x/(double)Math.Max(1,input.Width-1)*(img.Width-1),v=depth*(img.Height-1),m=Math.Max(1,img.Width/300.0);
-     double light=Light(img,u,v),sxLight=(Light(img,u+m,v)-Light(img,u-m,v)),syLight=(Light(img,u,v+m)-Light(img,u,v-m));double scale=input.Width*.06;
-     sx+=0-input.Width*.025*depth*mix;sx+=sxLight*scale*blur*.45;sy+=(s.FarHalf?1:-1)*((syLight*.8)+(light-.35)*.5)*scale*blur;
+     double light=Light(img,u,v),sxLight=Light(img,u+m,v)-Light(img,u-m,v),syLight=Light(img,u,v+m)-Light(img,u,v-m);double scale=input.Width*.06;
+     sx-=input.Width*.025*depth*mix;sx+=sxLight*scale*blur*.45;sy+=(s.FarHalf?1:-1)*(syLight*.8+(light-.35)*.5)*scale*blur;
      sy=s.FarHalf?Math.Clamp(sy,input.Height/2.0,input.Height-1):Math.Clamp(sy,0,Math.Max(0,input.Height/2.0-1));
      gain=1+blur*((light-.35)*.78-.072);spread=blur*Math.Max(.5,input.Width*.001);
     }
